@@ -298,12 +298,58 @@ public sealed class PairRequestDto
 	[JsonPropertyName("connector_version")] public string ConnectorVersion { get; set; } = "";
 }
 
+public sealed class PairResponseDto
+{
+	[JsonPropertyName("ok")] public bool Ok { get; set; }
+	[JsonPropertyName("error")] public string? Error { get; set; }
+	[JsonPropertyName("device_token")] public string? DeviceToken { get; set; }
+	[JsonPropertyName("user_name")] public string? UserName { get; set; }
+	[JsonPropertyName("host")] public string? Host { get; set; }
+	[JsonPropertyName("port")] public int? Port { get; set; }
+}
+
 public sealed class HeartbeatRequestDto
 {
 	[JsonPropertyName("tally_reachable")] public bool TallyReachable { get; set; }
 	[JsonPropertyName("tally_company")] public string? TallyCompany { get; set; }
 	[JsonPropertyName("tally_companies")] public List<string> TallyCompanies { get; set; } = new();
 	[JsonPropertyName("connector_version")] public string ConnectorVersion { get; set; } = "";
+}
+
+public sealed class HeartbeatResponseDto
+{
+	[JsonPropertyName("ok")] public bool Ok { get; set; }
+	[JsonPropertyName("error")] public string? Error { get; set; }
+	[JsonPropertyName("host")] public string? Host { get; set; }
+	[JsonPropertyName("port")] public int? Port { get; set; }
+}
+
+public sealed class TallyJobDto
+{
+	[JsonPropertyName("id")] public string Id { get; set; } = "";
+	[JsonPropertyName("job_type")] public string JobType { get; set; } = "";
+	[JsonPropertyName("target_company")] public string? TargetCompany { get; set; }
+	[JsonPropertyName("request_xml")] public string? RequestXml { get; set; }
+}
+
+public sealed class GetJobsResponseDto
+{
+	[JsonPropertyName("ok")] public bool Ok { get; set; }
+	[JsonPropertyName("error")] public string? Error { get; set; }
+	[JsonPropertyName("jobs")] public List<TallyJobDto> Jobs { get; set; } = new();
+}
+
+public sealed class OkResponseDto
+{
+	[JsonPropertyName("ok")] public bool Ok { get; set; }
+	[JsonPropertyName("error")] public string? Error { get; set; }
+}
+
+public sealed class JobResultRequestDto
+{
+	[JsonPropertyName("status")] public string Status { get; set; } = "";
+	[JsonPropertyName("result")] public Dictionary<string, object>? Result { get; set; }
+	[JsonPropertyName("error")] public string? Error { get; set; }
 }
 
 // =====================================================================

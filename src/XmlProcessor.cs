@@ -1756,7 +1756,7 @@ public static class XMLProcessor
     /// A short window of the offending response around where the parse error points,
     /// rather than the whole response dumped into the UI.
     /// </summary>
-    public static string ExtractDiagnosticWindow(string text, string parseError)
+    public static string ExtractDiagnosticWindow(string text, string? parseError = null)
     {
         try
         {

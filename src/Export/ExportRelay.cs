@@ -357,7 +357,7 @@ public sealed class ExportRelay
         var b = LocalStore.GetBook(company, fy);
         if (b == null) return new JsonObject { ["has_data"] = false };
         // Status passes zeros and an empty string because no sync has run in this request.
-        var j = ExportSyncer.Summary(b.Value.book, b.Value.info, 0, 0, "");
+        var j = ExportSyncer.Summary(b.Value.Book, b.Value.Info, 0, 0, "");
         j["has_data"] = true;
         return j;
     }

@@ -257,7 +257,7 @@ public static class LocalStore
     /// <summary>The saved year for the app-client renderer: the decoded
     /// index and a small analysis summary. Null when the year isn't saved
     /// or isn't in the current format.</summary>
-    public static (Book book, JsonObject analysis)? GetBook(string company, int fyStart)
+    public static (Book Book, JsonObject Info)? GetBook(string company, int fyStart)
     {
         var stamp = SavedAt(company, fyStart);
         // With no saved file there is nothing to cache or read.
