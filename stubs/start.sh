@@ -7,8 +7,8 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 export ELVOLIA_CONNECTOR_HOME="${ELVOLIA_CONNECTOR_HOME:-$PWD/.connector-home}"
 export ELVOLIA_API_BASE_URL="${ELVOLIA_API_BASE_URL:-http://127.0.0.1:9100}"
-dotnet build stubs -v quiet -nologo
-dotnet build src -v quiet -nologo
+dotnet build stubs -v quiet -nologo -clp:ErrorsOnly
+dotnet build src -v quiet -nologo -clp:ErrorsOnly
 # shellcheck disable=SC2086
 dotnet stubs/bin/Debug/net10.0/GarleRia.Stubs.dll ${STUB_ARGS:-} &
 stubs=$!

@@ -24,7 +24,18 @@ public static class XlsxWriter
 
         var sheet = new StringBuilder();
         sheet.Append("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>")
-             .Append("<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><sheetData>");
+             .Append("<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\">");
+        if (rep.Columns.Count > 0) sheet.Append("<cols>");
+        // Each column as wide as its header or longest text, amounts at least wide enough for a crore with Dr/Cr.
+        for (int c = 0; c < rep.Columns.Count; c++)
+        {
+            var col = rep.Columns[c];
+            var widest = rep.Rows.Select(r => r.Cells.TryGetValue(col.Key, out var v) && v is string s ? s.Length : 0)
+                .Append(col.Label.Length).Append(col.Kind is "num" or "bal" ? 18 : col.Kind == "date" ? 11 : 0).Max();
+            sheet.Append($"<col min=\"{c + 1}\" max=\"{c + 1}\" width=\"{Math.Min(widest + 2, 60)}\" customWidth=\"1\"/>");
+        }
+        if (rep.Columns.Count > 0) sheet.Append("</cols>");
+        sheet.Append("<sheetData>");
         int rowNo = 0;
         void TextRow(string text, bool bold)
         {

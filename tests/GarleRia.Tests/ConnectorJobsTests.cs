@@ -189,4 +189,23 @@ public sealed class ConnectorJobsTests(Connector c)
         }
         finally { elvolia.Stop(); }
     }
+
+    [Fact]
+    public void A_saved_token_that_cannot_be_decrypted_is_dropped_and_pairing_is_asked_again()
+    {
+        var home = Environment.GetEnvironmentVariable("ELVOLIA_CONNECTOR_HOME");
+        Environment.SetEnvironmentVariable("ELVOLIA_CONNECTOR_HOME", Directory.CreateTempSubdirectory().FullName);
+        try
+        {
+            CredentialStore.Save(new ConnectorCredentials { ApiBaseUrl = "http://e", DeviceToken = "plain-token" });
+            Assert.Contains("\"device_token_protected\": false", File.ReadAllText(CredentialStore.GetCredentialsPath()));
+            Assert.Equal("plain-token", CredentialStore.Load("http://d").DeviceToken);
+
+            File.WriteAllText(CredentialStore.GetCredentialsPath(), """{"api_base_url":"http://e","device_token":"AQID","device_token_protected":true}""");
+            var loaded = CredentialStore.Load("http://d");
+            Assert.False(loaded.IsPaired);
+            Assert.Equal("http://e", loaded.ApiBaseUrl);
+        }
+        finally { Environment.SetEnvironmentVariable("ELVOLIA_CONNECTOR_HOME", home); }
+    }
 }
