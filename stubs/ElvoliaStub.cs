@@ -54,7 +54,8 @@ public sealed class ElvoliaStub : StubHttp
         // --- the connector API ---
         if (method == "POST" && path == "/api/connector/pair")
         {
-            var code = (Body()["pairing_code"]?.GetValue<string>() ?? "").Trim().ToUpperInvariant();
+            var pairing = Body();
+            var code = (pairing["pairing_code"]?.GetValue<string>() ?? "").Trim().ToUpperInvariant();
             bool ok;
             var newToken = Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
             lock (_lock)
@@ -63,7 +64,7 @@ public sealed class ElvoliaStub : StubHttp
                 if (ok) _tokens.Add(newToken);
             }
             if (!ok) { await JsonAsync(ctx, 400, new JsonObject { ["ok"] = false, ["error"] = "That pairing code is invalid or has already been used." }); return; }
-            Console.WriteLine($"[elvolia] paired device '{Body()["device_name"]}'");
+            Console.WriteLine($"[elvolia] paired device '{pairing["device_name"]}'");
             await JsonAsync(ctx, 200, WithTally(new JsonObject { ["ok"] = true, ["device_token"] = newToken, ["user_name"] = "Demo User" }));
             return;
         }
