@@ -81,17 +81,8 @@ public sealed class ElvoliaStub : StubHttp
             }
             if (method == "GET" && path == "/api/connector/jobs")
             {
-                var handed = new JsonArray();
-                lock (_lock)
-                    foreach (var job in _jobs.Where(j => j["state"]!.GetValue<string>() == "queued"))
-                    {
-                        job["state"] = "claimed";
-                        handed.Add(new JsonObject
-                        {
-                            ["id"] = job["id"]!.DeepClone(), ["job_type"] = job["job_type"]?.DeepClone(),
-                            ["target_company"] = job["target_company"]?.DeepClone(), ["request_xml"] = job["request_xml"]?.DeepClone(),
-                        });
-                    }
+                JsonArray handed;
+                lock (_lock) handed = HandOut(_jobs, "id", "job_type", "target_company", "request_xml");
                 await JsonAsync(ctx, 200, new JsonObject { ["ok"] = true, ["jobs"] = handed });
                 return;
             }
@@ -122,19 +113,11 @@ public sealed class ElvoliaStub : StubHttp
             if (!known) { await JsonAsync(ctx, 401, new JsonObject { ["ok"] = false, ["error"] = InvalidToken }); return; }
             if (method == "GET" && parts.Length == 3)
             {
-                var handed = new JsonArray();
+                JsonArray handed;
                 bool busy;
                 lock (_lock)
                 {
-                    foreach (var r in _relay.Where(r => r["state"]!.GetValue<string>() == "queued"))
-                    {
-                        r["state"] = "claimed";
-                        handed.Add(new JsonObject
-                        {
-                            ["id"] = r["id"]!.DeepClone(), ["kind"] = r["kind"]?.DeepClone(),
-                            ["company"] = r["company"]?.DeepClone(), ["payload"] = r["payload"]?.DeepClone(),
-                        });
-                    }
+                    handed = HandOut(_relay, "id", "kind", "company", "payload");
                     busy = _jobs.Any(j => j["state"]!.GetValue<string>() == "claimed");
                 }
                 await JsonAsync(ctx, 200, new JsonObject { ["ok"] = true, ["hot"] = handed.Count > 0, ["jobs_busy"] = busy, ["requests"] = handed });
@@ -214,6 +197,20 @@ public sealed class ElvoliaStub : StubHttp
             }
         }
         await JsonAsync(ctx, 404, new JsonObject { ["ok"] = false, ["error"] = "Not found." });
+    }
+
+    /// <summary>Marks every queued item claimed and gives copies of the named fields; the caller holds the lock.</summary>
+    private static JsonArray HandOut(List<JsonObject> list, params string[] fields)
+    {
+        var handed = new JsonArray();
+        foreach (var item in list.Where(i => i["state"]!.GetValue<string>() == "queued"))
+        {
+            item["state"] = "claimed";
+            var copy = new JsonObject();
+            foreach (var f in fields) copy[f] = item[f]?.DeepClone();
+            handed.Add(copy);
+        }
+        return handed;
     }
 
     private JsonObject WithTally(JsonObject answer)
