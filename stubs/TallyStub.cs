@@ -203,8 +203,9 @@ public sealed class TallyStub : StubHttp
             case "ElvoliaLedgerGstRateReport":
                 return Flat("LR", company.Ledgers.Select(l => new[] { l.Name, l.IgstRate, l.CgstRate }));
             case "ElvoliaVoucherReport":
+                // The request repeats over AllLedgerEntries, so inventory allocations are not answered.
                 return Flat("E", company.Vouchers.Where(v => v.Counts && InRange(v)).OrderBy(v => v.Day)
-                    .SelectMany(v => v.AllLines.Select(e => new[]
+                    .SelectMany(v => v.Entries.Select(e => new[]
                     {
                         v.MasterId.ToString(CultureInfo.InvariantCulture), v.Day.ToString("d-MMM-yyyy", CultureInfo.InvariantCulture),
                         v.Type, v.Number, v.Party, v.Narration, e.Ledger, e.IsDebit ? "Yes" : "No", Amt(e.Signed),

@@ -21,7 +21,8 @@ public sealed class ConnectorJobsTests(Connector c)
     [Fact]
     public async Task Status_api_shows_the_paired_connector_and_the_live_state()
     {
-        for (var i = 0; i < 50 && !c.Status.TallyDetected; i++) await Task.Delay(100);
+        for (var i = 0; i < 100 && !(c.Status.ConnectedToElvolia && c.Status.TallyDetected && c.Status.LastHeartbeatAt is not null); i++)
+            await Task.Delay(100);
         var s = await c.GetAsync(c.UiBase + "/api/status");
         Assert.True(s["Paired"]!.GetValue<bool>());
         Assert.Equal(c.ElvoliaBase, s["ApiBaseUrl"]!.GetValue<string>());
@@ -51,6 +52,60 @@ public sealed class ConnectorJobsTests(Connector c)
             Assert.False(creds.IsPaired);
         }
         finally { ui.Stop(); }
+    }
+
+    [Fact]
+    public async Task Program_starts_as_the_user_starts_it_re_pairs_after_a_revoke_and_stops_with_0()
+    {
+        var elvolia = new ElvoliaStub { TallyHost = "127.0.0.1", TallyPort = c.Tally.Port };
+        elvolia.Start(Connector.FreePort());
+        var elvoliaBase = $"http://127.0.0.1:{elvolia.Port}";
+        var home = Environment.GetEnvironmentVariable("ELVOLIA_CONNECTOR_HOME");
+        var console = Console.Out;
+        var output = new StringWriter();
+        Environment.SetEnvironmentVariable("ELVOLIA_CONNECTOR_HOME", Directory.CreateTempSubdirectory().FullName);
+        Environment.SetEnvironmentVariable("ELVOLIA_API_BASE_URL", elvoliaBase);
+        Console.SetOut(TextWriter.Synchronized(output));
+        try
+        {
+            var main = Task.Run(() => Program.Main(new[] { "--pair", elvolia.IssueCode() }));
+            JsonObject Saved() => JsonNode.Parse(File.ReadAllText(CredentialStore.GetCredentialsPath()))!.AsObject();
+            await Until(() => Saved()["device_token"] is not null, 30);
+            Assert.Equal(elvoliaBase, Saved()["api_base_url"]!.GetValue<string>());
+            Assert.Contains("GarleRia is running at", File.ReadAllText(CredentialStore.GetLogPath()));
+            var page = System.Text.RegularExpressions.Regex.Match(output.ToString(), @"running at (http://127\.0\.0\.1:\d+/)").Groups[1].Value;
+
+            await Until(() => output.ToString().Contains("🟢 Connected to Elvolia"), 40);
+
+            await c.Http.PostAsync(elvoliaBase + "/stub/revoke", new StringContent(""));
+            await Until(() => Saved()["device_token"] is null, 30);
+            var repairedAt = DateTime.UtcNow;
+            var paired = await c.PostAsync(page + "api/pair", new JsonObject { ["url"] = elvoliaBase, ["code"] = elvolia.IssueCode() });
+            Assert.True(paired["Ok"]!.GetValue<bool>(), paired.ToJsonString());
+            await Until(() => c.GetAsync(elvoliaBase + "/stub/heartbeat").Result["last_heartbeat"]?["at"]?.GetValue<DateTime>() > repairedAt, 30);
+
+            await c.PostAsync(page + "api/stop", new JsonObject());
+            Assert.Equal(0, await main.WaitAsync(TimeSpan.FromSeconds(30)));
+        }
+        finally
+        {
+            Console.SetOut(console);
+            Environment.SetEnvironmentVariable("ELVOLIA_API_BASE_URL", null);
+            Environment.SetEnvironmentVariable("ELVOLIA_CONNECTOR_HOME", home);
+            Logger.Init(CredentialStore.GetLogPath());
+            elvolia.Stop();
+        }
+    }
+
+    /// <summary>Waits until the condition holds (a file being written reads as not yet), failing after the given seconds.</summary>
+    private static async Task Until(Func<bool> condition, int seconds)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; await Task.Delay(200))
+        {
+            try { if (condition()) return; }
+            catch (Exception e) when (e is IOException or System.Text.Json.JsonException) { }
+        }
+        Assert.Fail($"Still not so after {seconds} s.");
     }
 
     [Fact]
@@ -120,7 +175,7 @@ public sealed class ConnectorJobsTests(Connector c)
         var entries = job["result"]!["voucher_entries"]!.AsArray();
         Assert.All(entries, e => Assert.InRange(e!["date"]!.GetValue<string>(), "2025-04-01", "2025-06-30"));
         var sale = entries.Where(e => e!["voucher_number"]!.GetValue<string>() == "S-1").ToList();
-        Assert.Equal(4, sale.Count);
+        Assert.Equal(3, sale.Count);
         Assert.True(sale.Single(e => e!["ledger_name"]!.GetValue<string>() == "Sharma Enterprises")!["is_debit"]!.GetValue<bool>());
         var bank = job["result"]!["ledger_balances"]!.AsArray().Single(b => b!["name"]!.GetValue<string>() == "HDFC Bank")!;
         Assert.Equal(-310300, bank["closing_balance"]!.GetValue<double>());
@@ -158,12 +213,13 @@ public sealed class ConnectorJobsTests(Connector c)
         var job = await c.JobAsync("print_cheques", Connector.Company);
         Assert.Equal("failed", job["status"]!.GetValue<string>());
         Assert.Contains("this connector may need updating", job["error"]!.GetValue<string>());
+        for (var i = 0; i < 50 && c.Status.JobsFailed == failedBefore; i++) await Task.Delay(100);
         var s = await c.GetAsync(c.UiBase + "/api/status");
         Assert.Equal(failedBefore + 1, s["JobsFailed"]!.GetValue<int>());
     }
 
     [Fact]
-    public async Task Heartbeat_takes_the_Tally_address_Elvolia_sends_and_a_revoked_token_asks_for_pairing()
+    public async Task Heartbeat_takes_the_Tally_address_Elvolia_sends_and_saves_it()
     {
         var elvolia = new ElvoliaStub { TallyHost = "127.0.0.1", TallyPort = c.Tally.Port };
         elvolia.Start(Connector.FreePort());
@@ -179,13 +235,12 @@ public sealed class ConnectorJobsTests(Connector c)
             var status = new ConnectorStatus();
             using var cts = new CancellationTokenSource();
             var run = new JobManager(new ElvoliaConnection(creds), new TallyConnection(), creds, status).RunAsync(cts.Token);
-            for (var i = 0; i < 100 && creds.TallyPort != other; i++) await Task.Delay(100);
+            var saved = $"\"tally_port\": {other}";
+            for (var i = 0; i < 100 && !File.ReadAllText(CredentialStore.GetCredentialsPath()).Contains(saved); i++) await Task.Delay(100);
             Assert.Equal(other, creds.TallyPort);
-            Assert.Contains($"\"tally_port\": {other}", File.ReadAllText(CredentialStore.GetCredentialsPath()));
-
-            await c.Http.PostAsync($"http://127.0.0.1:{elvolia.Port}/stub/revoke", new StringContent(""));
-            cts.CancelAfter(TimeSpan.FromSeconds(30));
-            await Assert.ThrowsAsync<RePairingRequiredException>(() => run);
+            Assert.Contains(saved, File.ReadAllText(CredentialStore.GetCredentialsPath()));
+            cts.Cancel();
+            try { await run; } catch (OperationCanceledException) { }
         }
         finally { elvolia.Stop(); }
     }
