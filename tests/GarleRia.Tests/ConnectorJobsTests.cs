@@ -21,8 +21,7 @@ public sealed class ConnectorJobsTests(Connector c)
     [Fact]
     public async Task Status_api_shows_the_paired_connector_and_the_live_state()
     {
-        for (var i = 0; i < 100 && !(c.Status.ConnectedToElvolia && c.Status.TallyDetected && c.Status.LastHeartbeatAt is not null); i++)
-            await Task.Delay(100);
+        await Until(() => c.Status.ConnectedToElvolia && c.Status.TallyDetected && c.Status.LastHeartbeatAt is not null, 10);
         var s = await c.GetAsync(c.UiBase + "/api/status");
         Assert.True(s["Paired"]!.GetValue<bool>());
         Assert.Equal(c.ElvoliaBase, s["ApiBaseUrl"]!.GetValue<string>());
@@ -213,7 +212,7 @@ public sealed class ConnectorJobsTests(Connector c)
         var job = await c.JobAsync("print_cheques", Connector.Company);
         Assert.Equal("failed", job["status"]!.GetValue<string>());
         Assert.Contains("this connector may need updating", job["error"]!.GetValue<string>());
-        for (var i = 0; i < 50 && c.Status.JobsFailed == failedBefore; i++) await Task.Delay(100);
+        await Until(() => c.Status.JobsFailed > failedBefore, 5);
         var s = await c.GetAsync(c.UiBase + "/api/status");
         Assert.Equal(failedBefore + 1, s["JobsFailed"]!.GetValue<int>());
     }
@@ -236,7 +235,7 @@ public sealed class ConnectorJobsTests(Connector c)
             using var cts = new CancellationTokenSource();
             var run = new JobManager(new ElvoliaConnection(creds), new TallyConnection(), creds, status).RunAsync(cts.Token);
             var saved = $"\"tally_port\": {other}";
-            for (var i = 0; i < 100 && !File.ReadAllText(CredentialStore.GetCredentialsPath()).Contains(saved); i++) await Task.Delay(100);
+            await Until(() => File.ReadAllText(CredentialStore.GetCredentialsPath()).Contains(saved), 10);
             Assert.Equal(other, creds.TallyPort);
             Assert.Contains(saved, File.ReadAllText(CredentialStore.GetCredentialsPath()));
             cts.Cancel();
