@@ -465,14 +465,15 @@ public sealed class ElvoliaConnection
 		return await ReadResponseAsync<T>(response, ct);
 	}
 
-	/// <summary>A request that simply didn't make it (DNS miss, refused connection, timeout)
-	/// — as opposed to a request that reached Elvolia and got a bad answer.</summary>
+	/// <summary>A request that simply didn't make it (DNS miss, refused connection, timeout, an
+	/// address without http:// or https://) — as opposed to a request that reached Elvolia and got
+	/// a bad answer.</summary>
 	private static bool IsConnectivityFailure(Exception ex, CancellationToken ct) =>
-		(ex is HttpRequestException || ((ex is TaskCanceledException or OperationCanceledException) && !ct.IsCancellationRequested));
+		(ex is HttpRequestException or InvalidOperationException or NotSupportedException || ((ex is TaskCanceledException or OperationCanceledException) && !ct.IsCancellationRequested));
 
 	/// <summary>
-	/// Cancellation-type exceptions get the timeout wording. HttpRequestException gets the
-	/// unreachable wording.
+	/// Cancellation-type exceptions get the timeout wording. Every other connectivity failure gets
+	/// the unreachable wording.
 	/// </summary>
 	private string ConnectivityFailureMessage(Exception ex, CancellationToken ct) =>
 		ex is TaskCanceledException or OperationCanceledException

@@ -30,8 +30,9 @@ public static class XMLProcessor
 {
     /// <summary>
     /// Returns the input instance unchanged when every char is allowed, so the common case costs
-    /// one scan and no allocation. Allowed are tab, LF, CR, 0x20–0xD7FF and 0xE000–0xFFFD;
-    /// everything else is removed, including every UTF-16 surrogate code unit. Example: "a" +
+    /// one scan and no allocation. Allowed are tab, LF, CR, 0x20–0xD7FF, 0xE000–0xFFFD and a
+    /// surrogate pair (a character above 0xFFFF, such as an emoji); everything else is removed,
+    /// including a lone surrogate code unit. Example: "a" +
     /// U+0001 + "b" creates the builder at index 1 holding "a", skips the bad char, appends "b" and
     /// returns "ab". Null and empty are returned as given.
     /// </summary>
@@ -48,7 +49,9 @@ public static class XMLProcessor
             bool valid =
                 c == '\t' || c == '\n' || c == '\r' ||
                 (c >= 0x20 && c <= 0xD7FF) ||
-                (c >= 0xE000 && c <= 0xFFFD);
+                (c >= 0xE000 && c <= 0xFFFD) ||
+                (char.IsHighSurrogate(c) && i + 1 < text.Length && char.IsLowSurrogate(text[i + 1])) ||
+                (char.IsLowSurrogate(c) && i > 0 && char.IsHighSurrogate(text[i - 1]));
 
             if (valid)
             {

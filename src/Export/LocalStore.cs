@@ -189,10 +189,10 @@ public static class LocalStore
         lock (Gate)
         {
             JsonObject? doc = null;
-            // An unreadable ID file is treated as empty rather than failing the sync; numbering
-            // then continues from the highest number it could read.
+            // An unreadable ID file fails the sync and is left as it is, so the numbers it holds
+            // are neither overwritten nor handed out again.
             try { doc = ReadJson(TagsPath(company)); }
-            catch (Exception e) { Logger.Warn($"Export Reports: Elvolia ID file unreadable ({e.GetType().Name}); numbering continues from the highest known."); }
+            catch (Exception e) { Logger.Warn($"Export Reports: Elvolia ID file unreadable ({e.GetType().Name}); it is left as it is and the sync stops."); throw; }
             var tags = new Dictionary<string,int>(StringComparer.Ordinal);
             var obj = doc?["tags"] as JsonObject;
             if (obj != null) foreach (var kv in obj) tags[kv.Key] = kv.Value!.GetValue<int>();

@@ -128,7 +128,7 @@ public sealed class ReportConfig
         // Names are cut to 120 characters and trimmed again, so a cut ending in spaces cannot
         // leave a blank name.
         if (name.Length > 120) name = name[..120];
-        cfg.Name = name.Trim().Length == 0 ? "Report" : name;
+        cfg.Name = name.Trim().Length == 0 ? "Report" : name.Trim();
         var fmt = Str(o, "format");
         cfg.Format = fmt == "detailed" ? "detailed" : fmt == "coa" ? "coa" : "condensed";
         cfg.SignStyle = Str(o, "sign_style") == "sign" ? "sign" : "drcr";

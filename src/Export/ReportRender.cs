@@ -180,10 +180,10 @@ public static class ReportRender
         if (Blank(x)) return "";
         double v = F(x);
         // Zero shows as a bare zero with no side, also when it only becomes
-        // zero after scaling — otherwise it would print "0.00 Dr".
+        // zero after scaling (a unit, or lakh below 500) — otherwise it would print "0.00 Dr".
         if (Math.Abs(v) < 0.005) return Zero(mode);
         Unit? u = UnitOf(mode);
-        if (u is not null && Scaled(v, u) == 0)
+        if ((u is not null && Scaled(v, u) == 0) || (mode == "lakh" && Math.Abs(v) < 500))
             return Zero(mode);
         // Positive balances are debits and negative ones are credits. The amount is formatted from
         // its absolute value, so the side word is the only sign shown.
@@ -196,10 +196,10 @@ public static class ReportRender
         double v = F(x);
         if (Math.Abs(v) < 0.005) return Zero(mode);
         Unit? u = UnitOf(mode);
-        if (u is not null && Scaled(v, u) == 0)
+        if ((u is not null && Scaled(v, u) == 0) || (mode == "lakh" && Math.Abs(v) < 500))
             return Zero(mode);
         // Zero was handled above, so every result here carries an explicit sign.
-        return (v > 0 ? "+" : u?.Style == "plain" ? "-" : "−") + FmtAmount(Math.Abs(v), mode);
+        return (v > 0 ? "+" : u?.Style == "plain" || mode == "plain" ? "-" : "−") + FmtAmount(Math.Abs(v), mode);
     }
 
     public static string FmtDate(object? x)

@@ -43,6 +43,8 @@ public sealed class ConnectorJobsTests(Connector c)
         {
             var noUrl = await c.PostAsync(at, new JsonObject { ["url"] = "", ["code"] = "ABC" });
             Assert.StartsWith("Enter the Elvolia URL", noUrl["Error"]!.GetValue<string>());
+            var noScheme = await c.PostAsync(at, new JsonObject { ["url"] = $"127.0.0.1:{c.Elvolia.Port}", ["code"] = "ABC" });
+            Assert.StartsWith("Couldn't reach Elvolia at 127.0.0.1:", noScheme["Error"]!.GetValue<string>());
             var empty = await c.PostAsync(at, new JsonObject { ["url"] = c.ElvoliaBase, ["code"] = "" });
             Assert.Equal("Enter a pairing code.", empty["Error"]!.GetValue<string>());
             var wrong = await c.PostAsync(at, new JsonObject { ["url"] = c.ElvoliaBase, ["code"] = "NOTACODE" });

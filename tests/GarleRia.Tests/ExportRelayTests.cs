@@ -34,6 +34,18 @@ public sealed class ExportRelayTests(Connector c)
         Assert.Equal(13, again["months_unchanged"]!.GetValue<int>());
         var full = Result(await c.RelayAsync("sync", Connector.Company, new JsonObject { ["fy_start"] = 2025, ["full"] = true, ["today"] = "2026-12-18" }));
         Assert.Equal(13, full["months_read"]!.GetValue<int>());
+
+        // An ID file that can't be read stops the sync and stays as it is.
+        var ids = Directory.GetFiles(LocalStore.Root, "elvolia-ids.dat", SearchOption.AllDirectories).Single(f => f.Contains("Demo_Traders"));
+        var good = File.ReadAllBytes(ids);
+        File.WriteAllBytes(ids, good[..(good.Length / 2)]);
+        try
+        {
+            var unreadable = await c.RelayAsync("sync", Connector.Company, new JsonObject { ["fy_start"] = 2025, ["full"] = true, ["today"] = "2026-12-18" });
+            Assert.Equal("failed", Status(unreadable));
+            Assert.Equal(good[..(good.Length / 2)], File.ReadAllBytes(ids));
+        }
+        finally { File.WriteAllBytes(ids, good); }
     }
 
     [Fact]
