@@ -38,12 +38,13 @@ public sealed class ExportRelayTests(Connector c)
         // An ID file that can't be read stops the sync and stays as it is.
         var ids = Directory.GetFiles(LocalStore.Root, "elvolia-ids.dat", SearchOption.AllDirectories).Single(f => f.Contains("Demo_Traders"));
         var good = File.ReadAllBytes(ids);
-        File.WriteAllBytes(ids, good[..(good.Length / 2)]);
+        var cut = good[..(good.Length / 2)];
+        File.WriteAllBytes(ids, cut);
         try
         {
             var unreadable = await c.RelayAsync("sync", Connector.Company, new JsonObject { ["fy_start"] = 2025, ["full"] = true, ["today"] = "2026-12-18" });
             Assert.Equal("failed", Status(unreadable));
-            Assert.Equal(good[..(good.Length / 2)], File.ReadAllBytes(ids));
+            Assert.Equal(cut, File.ReadAllBytes(ids));
         }
         finally { File.WriteAllBytes(ids, good); }
     }
