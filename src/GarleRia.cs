@@ -149,13 +149,13 @@ public static class Program
 			}
 		}
 
-		var api2 = new ElvoliaConnection(credentials);
+		var api = new ElvoliaConnection(credentials);
 		var exportRelay = new ExportRelay(credentials);
 		_ = Task.Run(() => exportRelay.RunAsync(shutdownCts.Token));
 		while (true)
 		{
 			var tally = new TallyConnection();
-			var jobManager = new JobManager(api2, tally, credentials, status);
+			var jobManager = new JobManager(api, tally, credentials, status);
 
 			// A fresh linked source is created each round. Cancelling one round (Ctrl+C or a
 			// finished run) does not cancel shutdownCts, which the re-pairing wait still relies
@@ -215,7 +215,7 @@ public static class Program
 				}
 				// After re-pairing, the loop builds a new TallyConnection and JobManager around
 				// this connection.
-				api2 = new ElvoliaConnection(credentials);
+				api = new ElvoliaConnection(credentials);
 			}
 			finally
 			{

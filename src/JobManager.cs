@@ -58,7 +58,7 @@ public sealed class JobManager
         {
             // GetResult rethrows the original exception rather than an AggregateException, so
             // callers can catch RePairingRequiredException directly.
-            first.GetAwaiter().GetResult(); // rethrow the first failure for the caller (BridgeSession) to see
+            first.GetAwaiter().GetResult(); // rethrow the first failure for the caller (Program.Main) to see
         }
     }
 
@@ -91,7 +91,7 @@ public sealed class JobManager
         {
             // Both the reachability flag and the company names reported are exactly what the local
             // detect just saw.
-            HeartbeatResponseDto response = await _elvolia.HeartbeatAsync(detect.Reachable, detect.CompanyNames, "3.2.3", ct);
+            HeartbeatResponseDto response = await _elvolia.HeartbeatAsync(detect.Reachable, detect.CompanyNames, Program.ConnectorVersion, ct);
             if (!response.Ok)
             {
                 _status.ConnectedToElvolia = false;
