@@ -3,8 +3,8 @@ using System.Text.Json;
 
 namespace GarleRia;
 
-// The connector's running brain: one heartbeat loop and one job-poll/process loop that run concurrently
-// (spec §5.3-5.4, §6.1/§6.2). A single failed job must never crash either loop - every per-job step that
+// The connector's running brain: one heartbeat loop and one job-poll/process loop that run concurrently.
+// A single failed job must never crash either loop - every per-job step that
 // can fail is wrapped so the loop keeps polling for the next job.
 public sealed class JobManager
 {
@@ -24,7 +24,7 @@ public sealed class JobManager
         _status = status ?? new ConnectorStatus();
     }
 
-    // Shared live-state object for the status UI (spec §8.6) - reads reflect whatever the loops last recorded.
+    // Shared live-state object for the status UI - reads reflect whatever the loops last recorded.
     public ConnectorStatus Status => _status;
 
     // Elvolia answers with this error once the device token has been revoked or is unknown.
@@ -62,7 +62,7 @@ public sealed class JobManager
         }
     }
 
-    // Elvolia expects a heartbeat roughly every 20s; it flips this connector to "offline" after 60s of silence (spec §5.3).
+    // Elvolia expects a heartbeat roughly every 20s; it flips this connector to "offline" after 60s of silence.
     private async Task HeartbeatLoopAsync(CancellationToken ct)
     {
         while (!ct.IsCancellationRequested)
@@ -108,7 +108,7 @@ public sealed class JobManager
             _status.ConnectedToElvolia = true;
             _status.LastHeartbeatAt = DateTime.Now;
 
-            // Elvolia may override the Tally address (spec §6.1) - save it if it changed.
+            // Elvolia may override the Tally address - save it if it changed.
             if (!string.IsNullOrEmpty(response.Host) && response.Port.HasValue && (response.Host != _credentials.TallyHost || response.Port.Value != _credentials.TallyPort))
             {
                 Logger.Info($"Tally address updated from Elvolia: {response.Host}:{response.Port}");
@@ -139,7 +139,7 @@ public sealed class JobManager
         }
     }
 
-    // Polls for new jobs every ~4s (spec §6.2). A failure in one iteration never stops the next one.
+    // Polls for new jobs every ~4s. A failure in one iteration never stops the next one.
     private async Task JobPollLoopAsync(CancellationToken ct)
     {
         while (!ct.IsCancellationRequested)
@@ -259,7 +259,7 @@ public sealed class JobManager
         }
     }
 
-    // --- Job handlers (spec §8.2-8.4) and HTTP helpers (§8.5-8.6) ---------------------------------
+    // --- Job handlers and HTTP helpers ---------------------------------
 
     private async Task<Dictionary<string, object?>> RunFetchCoaAsync(TallyJobDto job, CancellationToken ct)
     {
@@ -271,7 +271,7 @@ public sealed class JobManager
         }
 
         // Pull all the masters Elvolia needs for "master sync" (ledgers, groups, stock and statutory data) in one job,
-        // so each finished Connecting Job row reports the full snapshot (spec §8.2, §3.3).
+        // so each finished Connecting Job row reports the full snapshot.
         string ledgersXml = await _tally.ExportCoaAsync(_credentials.TallyHost, _credentials.TallyPort, job.TargetCompany!, ct);
         List<LedgerInfo> ledgers = XMLProcessor.ParseCoaResponseFlat(ledgersXml);
         // The flat parse is tried first. The native ledger-block parse is only a fallback when
@@ -305,7 +305,7 @@ public sealed class JobManager
         }
 
         // Groups (Sundry Debtors/Creditors and their hierarchy) are optional: a failure here must NOT
-        // fail the whole ledger sync, since the ledger list already succeeded above (spec §8.2).
+        // fail the whole ledger sync, since the ledger list already succeeded above.
         var groupsOut = new List<object?>();
         // Each optional export has its own try block, so one failing leaves the others and the
         // ledger list intact.
@@ -732,7 +732,7 @@ public sealed class JobManager
     }
 
     // Submits a job's result with a few retries. A failure here is logged but never crashes the connector -
-    // Elvolia will re-assign the job after 5 minutes if the result never gets through (spec §6.3.1).
+    // Elvolia will re-assign the job after 5 minutes if the result never gets through.
     private async Task<bool> SubmitResultWithRetryAsync(string jobId, string status, Dictionary<string, object?>? result, string? error, CancellationToken ct)
     {
         // Only ElvoliaApiException is retried. A response with Ok=false returns false at once,

@@ -1,6 +1,6 @@
 namespace GarleRia;
 
-// Plain logger with a rolling log file (spec §8.6) - intentionally no third-party logging library.
+// Plain logger with a rolling log file - intentionally no third-party logging library.
 public static class Logger
 {
     private static readonly object _lock = new();

@@ -2,10 +2,10 @@ using System.Text.Json.Nodes;
 
 namespace GarleRia.Export;
 
-/// <summary>Sanitised user report configuration — spec §0. Defence against tampered requests.</summary>
+/// <summary>Sanitised user report configuration. Defence against tampered requests.</summary>
 public sealed class ReportConfig
 {
-    /// <summary>Master column list, in order — spec §1, Appendix A.</summary>
+    /// <summary>Master column list, in order.</summary>
     public static readonly (string Key, string Label)[] LABELS = new[]
     {
         ("date", "Date"), ("vtype", "Voucher type"), ("vno", "Voucher no."), ("ledger", "Ledger"),
@@ -65,7 +65,7 @@ public sealed class ReportConfig
         => o[k] is JsonValue v && v.TryGetValue<string>(out var s) ? s : null;
     private static bool Truthy(JsonNode? n) => n != null && Py.Truthy(System.Text.Json.JsonSerializer.Deserialize<System.Text.Json.JsonElement>(n.ToJsonString()));
 
-    /// <summary>Detail-column convention — spec §10A: unknown names are dropped; nothing persists that is not editable.</summary>
+    /// <summary>Detail-column convention: unknown names are dropped; nothing persists that is not editable.</summary>
     public static List<string> DetColumnsOf(List<string> given)
     {
         // Filtering happens before the empty check, so a list of only unknown names also falls
@@ -87,7 +87,7 @@ public sealed class ReportConfig
         return seen;
     }
 
-    /// <summary>Spec §0 normalize.</summary>
+    /// <summary>Reads a requested configuration into a sanitised one.</summary>
     public static ReportConfig Normalise(JsonObject? raw, Book book)
     {
         var o = raw ?? new JsonObject();
@@ -111,7 +111,7 @@ public sealed class ReportConfig
         if (df > dt) { df = book.FyFrom; dt = book.SyncTo; }
         cfg.DateFrom = Py.Iso(df); cfg.DateTo = Py.Iso(dt);
         cfg.VTypes = StrList(o, "vtypes").Where(v => v.Length > 0).ToList();
-        // Flags use the Python import's boolean-ish semantics (spec §0).
+        // Flags use the Python import's boolean-ish semantics.
         bool Flag(string k, bool def) => o.ContainsKey(k) ? Truthy(o[k]) : def;
         cfg.RepeatLabels = Flag("repeat_labels", false);
         cfg.RepeatAllLevels = Flag("repeat_all_levels", false);
@@ -143,7 +143,7 @@ public sealed class ReportConfig
         cfg.LedgerMode = Str(o, "ledger_mode") ?? "select";
         cfg.Ledgers = StrList(o, "ledgers");
         var fmtA = Str(o, "amount_format");
-        // Amount scaling (Reports Redesign) — spec §0.
+        // Amount scaling.
         cfg.AmountFormat = string.IsNullOrEmpty(fmtA) ? "indian" : fmtA!;
         var unit = Str(o, "amount_unit");
         // Without an amount_unit, Decimals and NumberStyle keep their defaults and AmountUnit
@@ -182,11 +182,11 @@ public sealed class ReportConfig
     };
     public static readonly string[] COA_DEFAULT = { "nature", "alias", "gstin", "pan", "state", "reg" };
 
-    /// <summary>Spec §E: a detailed register, or one with any voucher-entry metadata column.</summary>
+    /// <summary>A detailed register, or one with any voucher-entry metadata column.</summary>
     public bool IsEntryMode() =>
         Format == "detailed" || Columns.Any(k => ENTRY_KEYS.Contains(k));
 
-    /// <summary>Persisted shape (spec §U) — the raw payload with snake_case keys throughout.</summary>
+    /// <summary>Persisted shape — the raw payload with snake_case keys throughout.</summary>
     public JsonObject ToJson()
     {
         JsonArray Arr(IEnumerable<string> xs) => new(xs.Select(x => (JsonNode?)JsonValue.Create(x)).ToArray());
