@@ -35,7 +35,7 @@ public sealed class ChunkMeta
     public int Count;
     public string From = "";
     public string To = "";
-    public string Method = "collection";   // collection | receipts | masters
+    public string Method = "collection";   // collection | collection+days
 }
 
 /// <summary>
@@ -45,7 +45,7 @@ public sealed class ChunkMeta
 public sealed class YearData
 {
     public string Company = "", FyFrom = "", SyncTo = "", SyncedAt = "";
-    public List<(string Name, string Primary)> Groups = new();
+    public List<(string Name, string Parent)> Groups = new();
     public List<(string Name, string Parent, double CoaOpening, string Gstin)> Ledgers = new();
     public List<(string Ledger, double Bal)> OpenTally = new();
     public List<(string Ledger, double Bal)> CloseTally = new();
@@ -57,7 +57,7 @@ public sealed class YearData
     /// </summary>
     public List<Line> Entries = new();      // global order: chunks merged in data-range order
     public List<(string Mid, string LastTagged)> Tags = new();
-    public Dictionary<string, Dictionary<string, string>> LedgerInfo = new(StringComparer.Ordinal); // 360 match: gstin, opening_balance, is_revenue
+    public Dictionary<string, Dictionary<string, string>> LedgerInfo = new(StringComparer.Ordinal); // ledger → {alias, mailing, pan, state, reg, supply}
     public JsonArray Issues = new();
 
     /// <summary>
@@ -77,7 +77,7 @@ public sealed class YearData
             w.WriteString("fy_from", FyFrom);
             w.WriteString("sync_to", SyncTo);
             w.WriteString("synced_at", SyncedAt);
-            w.WriteStartObject("groups");   // ledger → primary group
+            w.WriteStartObject("groups");   // group → parent group
             foreach (var (n, p) in Groups) w.WriteString(n, p);
             w.WriteEndObject();
             w.WriteStartObject("ledgers");  // ledger → {parent, coa_opening, gstin}
@@ -89,10 +89,10 @@ public sealed class YearData
                 w.WriteEndObject();
             }
             w.WriteEndObject();
-            JsonV(w, "open_tally", OpenTally);
-            JsonV(w, "close_tally", CloseTally);
+            WriteTally(w, "open_tally", OpenTally);
+            WriteTally(w, "close_tally", CloseTally);
             w.WriteStartObject("tally_at");
-            foreach (var (n, b) in TallyAt) JsonV(w, n, b);
+            foreach (var (n, b) in TallyAt) WriteTally(w, n, b);
             w.WriteEndObject();
             w.WriteStartArray("chunks");
             foreach (var c in Chunks)
@@ -127,7 +127,7 @@ public sealed class YearData
             w.WriteStartObject("tags"); // mid → last_tagged_at
             foreach (var (m, t) in Tags) w.WriteString(m, t);
             w.WriteEndObject();
-            w.WriteStartObject("ledger_info"); // 360: ledger → {gstin, opening_balance, is_revenue}
+            w.WriteStartObject("ledger_info"); // ledger → {alias, mailing, pan, state, reg, supply}
             foreach (var p in LedgerInfo) { w.WriteStartObject(p.Key); foreach (var f in p.Value) w.WriteString(f.Key, f.Value); w.WriteEndObject(); }
             w.WriteEndObject();
             w.WritePropertyName("issues"); Issues.WriteTo(w);
@@ -140,7 +140,7 @@ public sealed class YearData
     /// The tally lists become objects keyed by ledger name, for example [("Cash", 1200.5)] is
     /// written as {"Cash":1200.5}.
     /// </summary>
-    static void JsonV(Utf8JsonWriter w, string name, List<(string L, double Bal)> b)
+    static void WriteTally(Utf8JsonWriter w, string name, List<(string L, double Bal)> b)
     { w.WriteStartObject(name); foreach (var p in b) w.WriteNumber(p.L, p.Bal); w.WriteEndObject(); }
 
     public static YearData? FromBytes(byte[] bytes)
