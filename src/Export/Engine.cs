@@ -1,6 +1,6 @@
 namespace GarleRia.Export;
 
-internal sealed class R
+internal sealed class ReportRecord
 {
     public readonly System.Collections.Generic.Dictionary<string, object?> V = new();
     /// <summary>

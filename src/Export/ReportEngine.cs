@@ -76,9 +76,9 @@ public static class ReportEngine
 
     // ------------------------------------------------------------------ entry
 
-    private static R NewR(Book book, string key)
+    private static ReportRecord NewRecord(Book book, string key)
     {
-        var r = new R { Key = key, PathL = book.Path(key), V = { ["ledger"] = book.Name(key) } };
+        var r = new ReportRecord { Key = key, PathL = book.Path(key), V = { ["ledger"] = book.Name(key) } };
         var parent = book.ParentOf(key);
         // Ledgers with no parent group are labelled "Ungrouped" so grouping and sorting never meet
         // an empty group.
@@ -97,7 +97,7 @@ public static class ReportEngine
         var hier = cfg.Group1 == "hier" || cfg.Group2 == "hier";
         var entryMode = cfg.IsEntryMode();
         var vt = new HashSet<string>(cfg.VTypes);
-        var records = new List<R>();
+        var records = new List<ReportRecord>();
         var balCache = new Dictionary<string, Book.Bal>();
         foreach (var key in keys)
         {
@@ -120,7 +120,7 @@ public static class ReportEngine
                         // remain.
                         run += rec.Net;
                         if (vt.Count > 0 && !vt.Contains(rec.VType)) { continue; }
-                        var r = NewR(book, key);
+                        var r = NewRecord(book, key);
                         r.V["date"] = rec.Date;
                         r.V["vtype"] = rec.VType;
                         r.V["vno"] = rec.VNo;
@@ -146,7 +146,7 @@ public static class ReportEngine
             else if (Math.Abs(b.Opening) >= TOL || Math.Abs(b.Closing) >= TOL
                      || Math.Abs(b.PeriodDebit) >= TOL || Math.Abs(b.PeriodCredit) >= TOL)
             {
-                var r = NewR(book, key);
+                var r = NewRecord(book, key);
                 r.V["opening"] = b.Opening;
                 r.V["debit"] = b.PeriodDebit;
                 r.V["credit"] = b.PeriodCredit;
@@ -244,8 +244,8 @@ public static class ReportEngine
         // newest first within each label / ledger block
         if (cfg.Sort == "date_desc" && cfg.SortCol.Length == 0)
         {
-            var blocks = new List<List<R>>();
-            List<R>? cur = null; string? id = null;
+            var blocks = new List<List<ReportRecord>>();
+            List<ReportRecord>? cur = null; string? id = null;
             foreach (var r in records)
             {
                 // The block identity joins all label values and the ledger key with control
@@ -253,7 +253,7 @@ public static class ReportEngine
                 // cannot collide.
                 var nid = string.Join("\x01", labelKeys.Select(k => Py.Str(r.Get(k)))) + "\x02" + r.Key;
                 if (nid != id && cur != null) { blocks.Add(cur); cur = null; }
-                cur ??= new List<R>();
+                cur ??= new List<ReportRecord>();
                 cur.Add(r);
                 id = nid;
             }
@@ -273,15 +273,15 @@ public static class ReportEngine
         var ledgerBlocks = entryMode && cfg.OpeningClosingLines && labelKeys.Contains("ledger");
         var firstText = valueKeys.FirstOrDefault(k => !ReportConfig.NUM_KEYS.Contains(k)
             && !ReportConfig.BAL_KEYS.Contains(k));
-        R? prev = null;
-        var blockTop = new List<R>();
-        var blockSecond = new List<R>();
-        var blockLedger = new List<R>();
+        ReportRecord? prev = null;
+        var blockTop = new List<ReportRecord>();
+        var blockSecond = new List<ReportRecord>();
+        var blockLedger = new List<ReportRecord>();
         // The trackers start as fresh objects that equal no value, so the first record always
         // opens a new block.
         object? lastTop = new object(), lastSecond = new object(), lastLedger = new object();
 
-        Dictionary<string, object?> Sums(List<R> rs)
+        Dictionary<string, object?> Sums(List<ReportRecord> rs)
         {
             var sums = new Dictionary<string, object?>();
             foreach (var k in sumKeys)
@@ -293,7 +293,7 @@ public static class ReportEngine
             return sums;
         }
 
-        Dictionary<string, object?> LabelCells(R r, R? prior)
+        Dictionary<string, object?> LabelCells(ReportRecord r, ReportRecord? prior)
         {
             var cells = new Dictionary<string, object?>();
             var changed = prior == null;
@@ -344,7 +344,7 @@ public static class ReportEngine
             rows.Add(o);
         }
 
-        void Sub(string lk, List<R> block)
+        void Sub(string lk, List<ReportRecord> block)
         {
             var lab = labelKeys.ToDictionary(k => k, _ => (object?)"");
             // The subtotal label uses the first row's value; every row in a block has the same
@@ -381,15 +381,15 @@ public static class ReportEngine
             if (top != null && !Eq(v1, lastTop))
             {
                 EmitLedgerBlocks();
-                blockLedger = new List<R>();
+                blockLedger = new List<ReportRecord>();
                 // The inner trackers are reset so the next row always opens new inner blocks, even
                 // if its inner values match those of the last block.
                 lastLedger = new object();
                 CloseSecond();
-                blockSecond = new List<R>();
+                blockSecond = new List<ReportRecord>();
                 lastSecond = new object();
                 CloseTop();
-                blockTop = new List<R>();
+                blockTop = new List<ReportRecord>();
                 lastTop = v1;
                 // prev is cleared so the first row of the new block shows all its labels.
                 prev = null;
@@ -397,17 +397,17 @@ public static class ReportEngine
             if (second != null && !Eq(v2, lastSecond))
             {
                 EmitLedgerBlocks();
-                blockLedger = new List<R>();
+                blockLedger = new List<ReportRecord>();
                 lastLedger = new object();
                 CloseSecond();
-                blockSecond = new List<R>();
+                blockSecond = new List<ReportRecord>();
                 lastSecond = v2;
                 prev = null;
             }
             if (ledgerBlocks && !Eq(r.Key, lastLedger))
             {
                 EmitLedgerBlocks();
-                blockLedger = new List<R>();
+                blockLedger = new List<ReportRecord>();
                 lastLedger = r.Key;
                 var b = balCache[r.Key];
                 var lab = LabelCells(r, prev);
