@@ -44,9 +44,9 @@ public sealed class Book
         foreach (var sec in new[] { Sub("ledgers"), Sub("close_tally"), Sub("open_tally") })
             if (sec.ValueKind == JsonValueKind.Object)
                 foreach (var p in sec.EnumerateObject()) SetDefault(p.Name);
-        var entries0 = Sub("entries");
-        if (entries0.ValueKind == JsonValueKind.Array)
-            foreach (var e in entries0.EnumerateArray()) SetDefault(Py.S(e[6]) ?? "");
+        var entries = Sub("entries");
+        if (entries.ValueKind == JsonValueKind.Array)
+            foreach (var e in entries.EnumerateArray()) SetDefault(Py.S(e[6]) ?? "");
         // Entries or sections with blank names would register an empty key; it is dropped so
         // AllKeys never yields "".
         _canon.Remove(""); _canonOrder.Remove("");
@@ -95,7 +95,6 @@ public sealed class Book
         if (ta.ValueKind == JsonValueKind.Object)
             foreach (var p in ta.EnumerateObject()) TallyAt[Py.D(p.Name)] = Drpos(p.Value);
 
-        var entries = Sub("entries");
         if (entries.ValueKind == JsonValueKind.Array)
         {
             var pool = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -310,8 +309,8 @@ public sealed class Book
         double movement = Sum(key, dFrom, dTo);
         double post = Sum(key, dTo.AddDays(1), null);
         double close = CloseTally.GetValueOrDefault(key, 0.0);
-        double closing = opening + pre;
-        double closing2 = closing + movement;
+        double periodOpening = opening + pre;
+        double periodClosing = periodOpening + movement;
         TallyAt.TryGetValue(dFrom.AddDays(-1), out var t0);
         TallyAt.TryGetValue(dTo, out var t1);
         double openingTally;
@@ -320,14 +319,15 @@ public sealed class Book
         else if (t0 != null) openingTally = t0.GetValueOrDefault(key, 0.0);
         else openingTally = close - movement - post;
         double closingTally = t1 != null ? t1.GetValueOrDefault(key, 0.0) : (close - post);
-        // Computed ledgers have no movement of their own, so both closings are pinned to the tally
-        // opening; profit and loss is pinned to its anchor instead.
+        // Computed ledgers have no movement of their own, so the period's opening and closing and
+        // the tally closing are pinned to the tally opening; profit and loss is pinned to its
+        // anchor instead.
         if (IsComputed(key))
         {
             closingTally = openingTally;
-            closing = closing2 = openingTally;
+            periodOpening = periodClosing = openingTally;
             if (PyNum.Lower(Name(key).Trim()) == "profit & loss a/c")
-                closingTally = openingTally = closing = closing2 = opening;
+                closingTally = openingTally = periodOpening = periodClosing = opening;
         }
         double db = 0.0, cr = 0.0;
         if (ByLedger.TryGetValue(key, out var l))
@@ -335,7 +335,7 @@ public sealed class Book
             db = PyNum.Sum(l.Where(r => dFrom <= r.Date && r.Date <= dTo).Select(r => r.Debit));
             cr = PyNum.Sum(l.Where(r => dFrom <= r.Date && r.Date <= dTo).Select(r => r.Credit));
         }
-        return new Bal { Opening = PyNum.R2(closing), Closing = PyNum.R2(closing2),
+        return new Bal { Opening = PyNum.R2(periodOpening), Closing = PyNum.R2(periodClosing),
             OpeningTally = PyNum.R2(openingTally), ClosingTally = PyNum.R2(closingTally),
             PeriodDebit = PyNum.R2(db), PeriodCredit = PyNum.R2(cr) };
     }

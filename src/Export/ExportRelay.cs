@@ -484,7 +484,7 @@ public sealed class ExportRelay
         return new JsonObject
         {
             ["passed"] = passed,
-            ["config"] = (JsonNode?)cfg.ToJson(),
+            ["config"] = cfg.ToJson(),
             ["controls"] = controls,
             ["diagnosis"] = passed ? null : ReportRender.Diagnose(book, controls),
             ["row_count"] = rep.Rows.Count,

@@ -18,10 +18,10 @@ public static class ReportRender
         // the F2Comma text of 2.5 followed by " L".
         if (lakh) return PyNum.F2Comma(v / 100000.0) + " L";
         bool neg = v < 0;
-        string s2 = PyNum.F2(Math.Abs(v));
-        int dot = s2.IndexOf('.');
+        string text = PyNum.F2(Math.Abs(v));
+        int dot = text.IndexOf('.');
         // F2 always writes a '.', so dot is never -1 here.
-        string whole = s2.Substring(0, dot), frac = s2[(dot + 1)..];
+        string whole = text.Substring(0, dot), frac = text[(dot + 1)..];
         if (whole.Length > 3)
         {
             string last3 = whole[^3..];
