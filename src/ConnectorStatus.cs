@@ -1,8 +1,9 @@
 namespace GarleRia;
 
 /// <summary>
-/// Lightweight live-status snapshot shown in the system-tray tooltip: what the background worker
-/// sees (Tally detected/companies listed), whether Elvolia last heard from us, and simple counters.
+/// Lightweight live-status snapshot shown on the status page and in the console status block:
+/// what the background worker sees (Tally detected/companies listed), whether Elvolia last heard
+/// from us, and simple counters.
 /// </summary>
 public sealed class ConnectorStatus
 {
@@ -15,8 +16,8 @@ public sealed class ConnectorStatus
     /// <summary>First entry of <see cref="CompanyNames"/>, or null when there is none.</summary>
     public string? CompanyName => CompanyNames.Count > 0 ? CompanyNames[0] : null;
     /// <summary>
-    /// Null until the first heartbeat or job happens, so the tooltip can show that nothing has run
-    /// yet.
+    /// Null until the first heartbeat or job happens, so the status page can show that nothing has
+    /// run yet.
     /// </summary>
     public DateTime? LastHeartbeatAt { get; set; }
     public DateTime? LastJobAt { get; set; }
