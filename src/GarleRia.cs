@@ -364,7 +364,7 @@ public sealed class ElvoliaConnection
 	/// Null fields, such as Result and Error on a job result, are left out of the request JSON
 	/// instead of being sent as null.
 	/// </summary>
-	private static readonly JsonSerializerOptions JsonOptions = new() { DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull };
+	private static readonly JsonSerializerOptions JsonOptions = new() { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };
 
 	/// <summary>The live cloud URL — if credentials were supplied, whatever's currently
 	/// saved there wins over the URL this connection was originally built with, so a

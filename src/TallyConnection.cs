@@ -255,7 +255,7 @@ public sealed class TallyConnection
             var bytes = await response.Content.ReadAsByteArrayAsync(ct);
             // Latin-1 decoding, not UTF-8: Latin-1 is total (never errors)
             // and maps every byte to a char; SanitizeXml cleans up the rest.
-            return XMLProcessor.SanitizeXml(System.Text.Encoding.Latin1.GetString(bytes));
+            return XMLProcessor.SanitizeXml(Encoding.Latin1.GetString(bytes));
         }
     }
 

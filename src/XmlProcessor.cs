@@ -1175,7 +1175,7 @@ public static class XMLProcessor
     {
         try
         {
-            System.Xml.Linq.XDocument.Parse(text);
+            XDocument.Parse(text);
             error = null;
             return true;
         }
@@ -1210,7 +1210,7 @@ public static class XMLProcessor
     /// A truncated response can therefore come through as a shortened document that
     /// parses; callers get the number of removed characters to judge that.
     /// </summary>
-    public static bool TryParseRobustly(string text, out System.Xml.Linq.XDocument document, out string error, out int charsRemoved)
+    public static bool TryParseRobustly(string text, out XDocument document, out string error, out int charsRemoved)
     {
         // Sanitizing first removes whole classes of bad characters in one pass, so the retry loop
         // only handles what remains.
@@ -1223,11 +1223,11 @@ public static class XMLProcessor
         {
             try
             {
-                document = System.Xml.Linq.XDocument.Parse(current);
+                document = XDocument.Parse(current);
                 error = null;
                 return true;
             }
-            catch (System.Xml.XmlException ex)
+            catch (XmlException ex)
             {
                 // XmlException reports a 1-based line and position, which are turned into an index
                 // into current. An index outside the text means the error can't be mapped, and the
@@ -1321,7 +1321,7 @@ public static class XMLProcessor
             {
                 // On a failed parse balance is set to 0, for example with "12,500.00", since
                 // NumberStyles.Float does not allow thousands separators.
-                double.TryParse(balanceRaw, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out balance);
+                double.TryParse(balanceRaw, NumberStyles.Float, CultureInfo.InvariantCulture, out balance);
             }
 
             results.Add(new LedgerInfo(name, parent, balance));
@@ -1376,7 +1376,7 @@ public static class XMLProcessor
             {
                 // The sign is discarded by Math.Abs below, so "-250" and "250" both give 250 and
                 // the side is carried only by isDebit.
-                double.TryParse(amountStr, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out amount);
+                double.TryParse(amountStr, NumberStyles.Float, CultureInfo.InvariantCulture, out amount);
             }
 
             results.Add(new VoucherEntryRow(
@@ -1413,12 +1413,12 @@ public static class XMLProcessor
         };
         foreach (string format in formats)
         {
-            if (DateTime.TryParseExact(rawDate, format, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out date))
+            if (DateTime.TryParseExact(rawDate, format, CultureInfo.InvariantCulture, DateTimeStyles.None, out date))
             {
                 return true;
             }
         }
-        return DateTime.TryParse(rawDate, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out date);
+        return DateTime.TryParse(rawDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out date);
     }
 
     /// <summary>
@@ -1457,7 +1457,7 @@ public static class XMLProcessor
             double closingDrCr = 0;
             if (!string.IsNullOrEmpty(closingDrCrRaw))
             {
-                double.TryParse(closingDrCrRaw, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out closingDrCr);
+                double.TryParse(closingDrCrRaw, NumberStyles.Float, CultureInfo.InvariantCulture, out closingDrCr);
             }
 
             results.Add(new LedgerBalanceInfo(name, parent, closingDrCr));
@@ -1510,7 +1510,7 @@ public static class XMLProcessor
             {
                 // The balance is parsed as the reply gives it, with no sign change; only the flat
                 // report's request negates debits.
-                double.TryParse(balanceRaw, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out balance);
+                double.TryParse(balanceRaw, NumberStyles.Float, CultureInfo.InvariantCulture, out balance);
             }
 
             results.Add(new LedgerInfo(name, parent, balance));
@@ -1652,7 +1652,7 @@ public static class XMLProcessor
                 double balance = 0;
                 if (!string.IsNullOrEmpty(balanceRaw))
                 {
-                    double.TryParse(balanceRaw, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out balance);
+                    double.TryParse(balanceRaw, NumberStyles.Float, CultureInfo.InvariantCulture, out balance);
                 }
 
                 results.Add(new LedgerInfo(name, parent, balance));
@@ -1677,7 +1677,7 @@ public static class XMLProcessor
             double balance = 0;
             if (!string.IsNullOrEmpty(balanceRaw))
             {
-                double.TryParse(balanceRaw, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out balance);
+                double.TryParse(balanceRaw, NumberStyles.Float, CultureInfo.InvariantCulture, out balance);
             }
 
             results.Add(new LedgerInfo(name, parent, balance));
@@ -2038,7 +2038,7 @@ public static class XMLProcessor
         double magnitude;
         // Stripping everything but digits and dots turns "1,234.50" into "1234.50"; text with two
         // dots or no digits fails to parse and returns 0.
-        if (!double.TryParse(System.Text.RegularExpressions.Regex.Replace(s, @"[^0-9.]", ""), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out magnitude))
+        if (!double.TryParse(Regex.Replace(s, @"[^0-9.]", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out magnitude))
             return 0;
 
         return negative ? -magnitude : magnitude;

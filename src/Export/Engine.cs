@@ -2,7 +2,7 @@ namespace GarleRia.Export;
 
 internal sealed class ReportRecord
 {
-    public readonly System.Collections.Generic.Dictionary<string, object?> V = new();
+    public readonly Dictionary<string, object?> V = new();
     /// <summary>
     /// Missing keys read as an empty string here but as null through GetOrNull.
     /// </summary>
@@ -10,7 +10,7 @@ internal sealed class ReportRecord
     public object? GetOrNull(string k) => V.TryGetValue(k, out var v) ? v : null;
     public string Key = "";
     public int I = 0;
-    public System.Collections.Generic.List<string> PathL = new();
+    public List<string> PathL = new();
     public string MonthKey = "";
 }
 
@@ -27,13 +27,13 @@ public sealed class Col
 public sealed class OutRow
 {
     public string Kind = "data";
-    public System.Collections.Generic.Dictionary<string, object?> Cells = new();
+    public Dictionary<string, object?> Cells = new();
 }
 
 public sealed class Report
 {
-    public System.Collections.Generic.List<Col> Columns = new();
-    public System.Collections.Generic.List<OutRow> Rows = new();
+    public List<Col> Columns = new();
+    public List<OutRow> Rows = new();
     public string Name = "", Company = "", DateFrom = "", DateTo = "";
     public bool EntryMode;
     public int LedgerCount, RecordCount;

@@ -14,9 +14,9 @@ public sealed class ReportConfig
         ("closing", "Closing balance"), ("net", "Net amount (Dr − Cr)"), ("narr", "Narration"),
         ("gstin", "GSTIN"), ("month", "Month"), ("rlv", "Elvolia ID"),
     };
-    public static readonly System.Collections.Generic.HashSet<string> NUM_KEYS = new(new[] { "debit", "credit", "net" });
-    public static readonly System.Collections.Generic.HashSet<string> BAL_KEYS = new(new[] { "balance", "opening", "closing" });
-    public static readonly System.Collections.Generic.HashSet<string> ENTRY_KEYS = new(
+    public static readonly HashSet<string> NUM_KEYS = new(new[] { "debit", "credit", "net" });
+    public static readonly HashSet<string> BAL_KEYS = new(new[] { "balance", "opening", "closing" });
+    public static readonly HashSet<string> ENTRY_KEYS = new(
         new[] { "date", "vtype", "vno", "party", "particulars", "balance", "narr", "month", "rlv" });
     public static readonly string[] GROUP_OPTIONS = { "none", "hier", "group", "ledger", "party", "vtype", "month", "vno" };
     public static readonly string[] DET_KEYS =
